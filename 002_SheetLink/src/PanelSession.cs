@@ -653,12 +653,12 @@ internal static class PanelSession
         {
             // On cancel, the recent list is returned unchanged. On success, the list returned by
             // AddRecent is sent back instead.
-            request.Reply(Messages.ImportFileResult(string.Empty, cancelled: true, recentFiles: recent));
+            request.Reply(Messages.ImportFileResult(string.Empty, cancelled: true, recent: recent));
             return;
         }
 
         recent = SettingsStore.AddRecent(dialog.FileName);
-        request.Reply(Messages.ImportFileResult(dialog.FileName, cancelled: false, recentFiles: recent));
+        request.Reply(Messages.ImportFileResult(dialog.FileName, cancelled: false, recent: recent));
     }
 
     private static void HandlePreview(UIApplication app, PanelRequest request)

@@ -347,7 +347,7 @@ public static class ReportWriter
             {
                 status = "未勾选";
             }
-            else if (items.Any(p => p.Decision == ChangeDecision.Skipped))
+            else if (items.Any(p => p.Decision == ChangeDecision.Skip))
             {
                 status = "跳过";
             }
@@ -360,7 +360,7 @@ public static class ReportWriter
             // failed write uses WriteError when it has text, otherwise Reason. Empty strings are
             // dropped, duplicates removed, and at most four are kept in plan order.
             List<string> reasons = items
-                .Where(p => p.WriteSucceeded == false || p.Decision is ChangeDecision.Conflict or ChangeDecision.Invalid or ChangeDecision.Skipped)
+                .Where(p => p.WriteSucceeded == false || p.Decision is ChangeDecision.Conflict or ChangeDecision.Invalid or ChangeDecision.Skip)
                 .Select(p => p.WriteSucceeded == false && p.WriteError.Length > 0 ? p.WriteError : p.Reason)
                 .Where(r => r.Length > 0)
                 .Distinct()
@@ -414,11 +414,11 @@ public static class ReportWriter
 
         return plan.Decision switch
         {
-            ChangeDecision.NoChange => "无变化",
+            ChangeDecision.Unchanged => "无变化",
             ChangeDecision.Write => plan.Selected ? "未写入" : "未勾选",
             ChangeDecision.Conflict => "冲突跳过",
             ChangeDecision.Invalid => "非法值",
-            ChangeDecision.Skipped => "跳过",
+            ChangeDecision.Skip => "跳过",
             _ => "未知"
         };
     }

@@ -86,7 +86,7 @@ internal sealed class CommitJob : IJob
         // 选择：取消优先；显式勾选；否则按保留默认勾选决定
         foreach (var plan in _plan.Plans)
         {
-            if (plan.Decision is not (ChangeDecision.SafeParam or ChangeDecision.SafeType))
+            if (plan.Decision != ChangeDecision.Write)
             {
                 plan.Selected = false; // 只有安全写入行才参与写入
                 continue;
@@ -114,7 +114,7 @@ internal sealed class CommitJob : IJob
                 foreach (var plan in _plan.Plans)
                 {
                     if (!plan.Selected) continue; // 只写入勾选项
-                    if (plan.Decision is not (ChangeDecision.SafeParam or ChangeDecision.SafeType)) continue;
+                    if (plan.Decision != ChangeDecision.Write) continue;
                     // Added before WriteOne so the catch below can find every plan attempted in
                     // this transaction.
                     written.Add(plan);
@@ -141,7 +141,7 @@ internal sealed class CommitJob : IJob
             // Selected safe plans that were never reached still have a null result, so they are
             // marked failed too and none is left without an outcome.
             foreach (var plan in _plan.Plans.Where(p => p.Selected && p.WriteSucceeded == null
-                && p.Decision is ChangeDecision.SafeParam or ChangeDecision.SafeType))
+                && p.Decision is ChangeDecision.Write))
             {
                 plan.WriteSucceeded = false;
                 plan.WriteError = "事务失败：" + ex.Message;

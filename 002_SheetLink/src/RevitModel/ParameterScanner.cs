@@ -30,7 +30,7 @@ internal sealed class ParameterCatalogEntry
     /// Adds a scope prefix to the key, "T:" for type and "I:" otherwise, so the same key at both
     /// scopes gives two entries. For example, key abc yields I:abc and T:abc.
     /// </summary>
-    public string SelectionKey => (Scope == ParameterScope.ElementType ? "T:" : "I:") + Key;
+    public string SelectionKey => (Scope == ParameterScope.Type ? "T:" : "I:") + Key;
 }
 
 internal sealed class ParameterCatalog
@@ -42,7 +42,7 @@ internal sealed class ParameterCatalog
     public void Add(long categoryId, ParameterDefinition definition)
     {
         if (definition.Key.Length == 0) return;
-        var selectionKey = (definition.Scope == ParameterScope.ElementType ? "T:" : "I:") + definition.Key;
+        var selectionKey = (definition.Scope == ParameterScope.Type ? "T:" : "I:") + definition.Key;
         // The first definition seen for a key fixes its name, kind, unit and writability; later
         // definitions only add to the count.
         if (!_index.TryGetValue(selectionKey, out var entry))
@@ -73,7 +73,7 @@ internal sealed class ParameterCatalog
     }
 
     public bool TryGet(ParameterScope scope, string key, out ParameterCatalogEntry? entry)
-        => _index.TryGetValue((scope == ParameterScope.ElementType ? "T:" : "I:") + key, out entry);
+        => _index.TryGetValue((scope == ParameterScope.Type ? "T:" : "I:") + key, out entry);
 
     public ParameterDefinition ToDefinition(ParameterCatalogEntry entry) => new()
     {
@@ -103,7 +103,7 @@ internal static class ParameterScanner
             if (type == null) return;
             foreach (Parameter p in type.Parameters)
             {
-                Add(doc, p, ParameterScope.ElementType, categoryId, catalog);
+                Add(doc, p, ParameterScope.Type, categoryId, catalog);
             }
         }
         catch { }
