@@ -72,7 +72,7 @@ internal sealed class ParameterCatalog
         set.Add(selectionKey);
     }
 
-    public bool TryGet(ParameterScope scope, string key, out ParameterCatalogEntry? entry)
+    public bool TryGet(ParameterScope scope, string key, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out ParameterCatalogEntry? entry)
         => _index.TryGetValue((scope == ParameterScope.Type ? "T:" : "I:") + key, out entry);
 
     public ParameterDefinition ToDefinition(ParameterCatalogEntry entry) => new()
