@@ -141,7 +141,7 @@ internal sealed class CommitJob : IJob
             // Selected safe plans that were never reached still have a null result, so they are
             // marked failed too and none is left without an outcome.
             foreach (var plan in _plan.Plans.Where(p => p.Selected && p.WriteSucceeded == null
-                && p.Decision is ChangeDecision.Write))
+                && p.Decision == ChangeDecision.Write))
             {
                 plan.WriteSucceeded = false;
                 plan.WriteError = "事务失败：" + ex.Message;
