@@ -208,7 +208,7 @@ public class Document
     public void SetCheckoutStatus(ElementId elementId, CheckoutStatus status) => _checkout[elementId.Value] = status;
 
     internal CheckoutStatus GetCheckoutStatus(ElementId elementId)
-        => _checkout.TryGetValue(elementId.Value, out var status) ? status : CheckoutStatus.OwnedByCurrentUser;
+        => _checkout.TryGetValue(elementId.Value, out var status) ? status : CheckoutStatus.NotOwned;
 
     internal Category? FindCategory(ElementId id) => id is not null && _categories.TryGetValue(id.Value, out var c) ? c : null;
 

@@ -107,8 +107,6 @@ public class Parameter
     public double AsDouble() => StorageType == StorageType.Double ? (double)_value : 0.0;
     public ElementId AsElementId() => StorageType == StorageType.ElementId ? (ElementId)_value : ElementId.InvalidElementId;
 
-    public ForgeTypeId GetUnitTypeId() => Definition.GetDataType();
-
     public bool Set(string value) => Write(StorageType.String, value ?? string.Empty);
 
     /// <summary>是否参数只接受 0 和 1。</summary>

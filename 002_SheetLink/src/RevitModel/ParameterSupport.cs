@@ -94,7 +94,7 @@ internal static class ParameterSupport
         {
             // The label comes from the project's format options for this spec, not from the
             // parameter's internal unit, so it matches the unit ReadValue converts to.
-            var spec = parameter.GetUnitTypeId();
+            var spec = parameter.Definition.GetDataType();
             var format = doc.GetUnits().GetFormatOptions(spec);
             var unit = format.GetUnitTypeId();
             return LabelUtils.GetLabelForUnit(unit) ?? string.Empty;
@@ -125,7 +125,7 @@ internal static class ParameterSupport
                     var internalValue = parameter.AsDouble();
                     try
                     {
-                        var spec = parameter.GetUnitTypeId();
+                        var spec = parameter.Definition.GetDataType();
                         var format = doc.GetUnits().GetFormatOptions(spec);
                         var unit = format.GetUnitTypeId();
                         // Example: a length stored internally in feet, in a project formatted in
@@ -236,7 +236,7 @@ internal static class ParameterSupport
                     }
                     try
                     {
-                        var spec = parameter.GetUnitTypeId();
+                        var spec = parameter.Definition.GetDataType();
                         var format = doc.GetUnits().GetFormatOptions(spec);
                         var unit = format.GetUnitTypeId();
                         // Example: in a millimetre project, 1200 is converted to internal units
