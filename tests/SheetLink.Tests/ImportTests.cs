@@ -18,9 +18,10 @@ public class ImportTests
     private static readonly string[] InstanceKeys = ["BIP:ALL_MODEL_INSTANCE_COMMENTS", "PARAM:序号", "BIP:WALL_BASE_OFFSET", "SP:" + StandInModel.StructuralGuid.ToString("D"), "PARAM:长度"];
     private static readonly string[] TypeKeys = ["BIP:ALL_MODEL_TYPE_COMMENTS", "BIP:DOOR_WIDTH"];
 
-    private static (StandInModel Model, string Path) Exported()
+    private static (StandInModel Model, string Path) Exported(Action<StandInModel>? before = null)
     {
         var model = new StandInModel();
+        before?.Invoke(model);
         var path = Path.Combine(model.Folder, "Tower_SheetLink.xlsx");
         model.Export(path, InstanceKeys, TypeKeys);
         return (model, path);
@@ -154,7 +155,8 @@ public class ImportTests
     [Fact]
     public void Preview_is_blocked_for_another_model_a_missing_baseline_or_a_workbook_it_cannot_use()
     {
-        var (model, path) = Exported();
+        // 墙 4 has none of the exported instance parameters, so its cells stay blank.
+        var (model, path) = Exported(m => m.Doc.AddElement(new Element("墙 4", m.Walls) { TypeId = m.WallType.Id }));
         Edit(path, wb => Cell(wb, "墙", model.WallList[0], "注释").Value = "新注释");
 
         var elsewhere = new StandInModel();
@@ -167,11 +169,15 @@ public class ImportTests
         Edit(path, wb => wb.Worksheet("_SheetLink").RowsUsed(r => r.Cell(1).GetString() == "Baseline").Delete());
         blocked = StandInModel.Last(model.Preview(path), "previewBlocked");
         Assert.Equal("baseline", blocked.GetProperty("reason").GetString());
+        Assert.True(blocked.GetProperty("canUseTwoWay").GetBoolean());
         var twoWay = StandInModel.Last(model.Preview(path, allowTwoWay: true), "previewDone");
         Assert.True(twoWay.GetProperty("twoWay").GetBoolean());
         var write = twoWay.GetProperty("plans").EnumerateArray().Single();
         Assert.Equal("Write", write.GetProperty("decision").GetString());
         Assert.False(write.GetProperty("defaultSelected").GetBoolean());
+
+        Edit(path, wb => wb.Worksheet("_SheetLink").RowsUsed(r => r.Cell(1).GetString() == "Meta").Delete());
+        Assert.Equal("workbook", StandInModel.Last(model.Preview(path, allowTwoWay: true), "previewBlocked").GetProperty("reason").GetString());
 
         var notXlsx = Path.Combine(model.Folder, "notes.xlsx");
         File.WriteAllText(notXlsx, "不是工作簿");

@@ -62,10 +62,12 @@ public static class MergeEngine
 
     private static void Decide(ParamPlan item, ParameterDefinition definition, ObjectSnapshot? snap, bool threeWay)
     {
-        // Unchanged in Excel, or the model already holds the Excel value: nothing to write.
+        // Unchanged in Excel, the model already holds the Excel value, or a blank cell for a
+        // parameter the element lacks: nothing to write.
         bool modelHasParameter = snap is not null && !snap.MissingParameterKeys.Contains(definition.Key);
         if ((threeWay && Same(item.Kind, item.ExcelValue, item.BaselineValue))
-            || (modelHasParameter && Same(item.Kind, item.ExcelValue, item.CurrentValue)))
+            || (modelHasParameter && Same(item.Kind, item.ExcelValue, item.CurrentValue))
+            || (snap is not null && !modelHasParameter && item.ExcelValue.Trim().Length == 0))
         {
             item.Decision = ChangeDecision.Unchanged;
             return;

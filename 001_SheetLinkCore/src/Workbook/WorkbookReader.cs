@@ -24,7 +24,12 @@ public static class WorkbookReader
     public static ImportedWorkbook Read(string path)
     {
         using var workbook = new XLWorkbook(path);
-        var result = new ImportedWorkbook { SourcePath = path };
+        // Only the workbook's Meta rows tell the product, versions, export id and time.
+        var result = new ImportedWorkbook
+        {
+            SourcePath = path,
+            Metadata = { Product = string.Empty, SchemaVersion = string.Empty, AppVersion = string.Empty, ExportId = string.Empty, ExportedAt = DateTime.MinValue }
+        };
 
         if (!workbook.TryGetWorksheet(MetaSheetName, out var meta))
         {
@@ -78,7 +83,6 @@ public static class WorkbookReader
         if (baselineBroken)
         {
             result.FatalErrors.Add("_SheetLink 中的导出基线已损坏，无法解析。");
-            result.CanUseTwoWay = true;
         }
 
         foreach (var (sheetName, category, scope) in sheets)
@@ -99,6 +103,8 @@ public static class WorkbookReader
             result.Sheets.Add(sheet);
         }
 
+        // The data sheets read, so a missing or broken baseline still allows a two-way comparison.
+        result.CanUseTwoWay = baselineBroken || !result.HasBaseline;
         return result;
     }
 

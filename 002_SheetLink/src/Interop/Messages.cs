@@ -95,7 +95,7 @@ internal static class Messages
                 path = workbook.DocumentPath,
                 projectInfoUniqueId = workbook.ProjectInfoUniqueId,
                 revitVersion = workbook.RevitVersion,
-                exportedAt = workbook.ExportedAt,
+                exportedAt = workbook.ExportedAt == DateTime.MinValue ? (DateTime?)null : workbook.ExportedAt,
                 schemaVersion = workbook.SchemaVersion,
             },
             current = new
@@ -146,7 +146,7 @@ internal static class Messages
                 path = workbook.Metadata.DocumentPath,
                 projectInfoUniqueId = workbook.Metadata.ProjectInfoUniqueId,
                 revitVersion = workbook.Metadata.RevitVersion,
-                exportedAt = workbook.Metadata.ExportedAt,
+                exportedAt = workbook.Metadata.ExportedAt == DateTime.MinValue ? (DateTime?)null : workbook.Metadata.ExportedAt,
                 schemaVersion = workbook.Metadata.SchemaVersion,
                 appVersion = workbook.Metadata.AppVersion,
             },
