@@ -2,28 +2,31 @@
  * Hooks the add-in into Revit: settings are prepared first, the start is logged, then closing,
  * view-switch and model-change events are all forwarded to the shared panel session.
  */
+using Autodesk.Revit.UI;
+using SheetLink.Storage;
+
 namespace SheetLink
 {
-    public class App : global::Autodesk.Revit.UI.IExternalApplication
+    public class App : IExternalApplication
     {
-        public global::Autodesk.Revit.UI.Result OnStartup(global::Autodesk.Revit.UI.UIControlledApplication application)
+        public Result OnStartup(UIControlledApplication application)
         {
-            global::SheetLink.Storage.SettingsStore.EnsureInitialized();
+            SettingsStore.EnsureInitialized();
             Diag.Write($"App.OnStartup：SheetLink {typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"}，Revit {application.ControlledApplication.VersionNumber}");
             // Cleanup is wired to both this closing event and OnShutdown, so it can run twice in
             // one session.
             application.ApplicationClosing +=
-                (_, _) => global::SheetLink.PanelSession.CleanupOnShutdown();
+                (_, _) => PanelSession.CleanupOnShutdown();
             application.ViewActivated +=
-                (_, e) => global::SheetLink.PanelSession.OnViewActivated(e);
+                (_, e) => PanelSession.OnViewActivated(e);
             application.ControlledApplication.DocumentChanged +=
-                (_, e) => global::SheetLink.PanelSession.OnDocumentChanged(e);
-            return global::Autodesk.Revit.UI.Result.Succeeded;
+                (_, e) => PanelSession.OnDocumentChanged(e);
+            return Result.Succeeded;
         }
-        public global::Autodesk.Revit.UI.Result OnShutdown(global::Autodesk.Revit.UI.UIControlledApplication application)
+        public Result OnShutdown(UIControlledApplication application)
         {
-            global::SheetLink.PanelSession.CleanupOnShutdown();
-            return global::Autodesk.Revit.UI.Result.Succeeded;
+            PanelSession.CleanupOnShutdown();
+            return Result.Succeeded;
         }
     }
 }

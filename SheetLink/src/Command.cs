@@ -3,16 +3,21 @@
  * runtime, then asks the panel session to show or bring forward the panel, returning any failure
  * to Revit through the message.
  */
+using System.Runtime.InteropServices;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
 namespace SheetLink
 {
-    [global::Autodesk.Revit.Attributes.Transaction(global::Autodesk.Revit.Attributes.TransactionMode.Manual)]
-    [global::Autodesk.Revit.Attributes.Regeneration(global::Autodesk.Revit.Attributes.RegenerationOption.Manual)]
-    public class Command : global::Autodesk.Revit.UI.IExternalCommand
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    public class Command : IExternalCommand
     {
-        public global::Autodesk.Revit.UI.Result Execute(
-            global::Autodesk.Revit.UI.ExternalCommandData commandData,
+        public Result Execute(
+            ExternalCommandData commandData,
             ref string message,
-            global::Autodesk.Revit.DB.ElementSet elements)
+            ElementSet elements)
         {
             try
             {
@@ -21,24 +26,24 @@ namespace SheetLink
                 if (uidoc == null)
                 {
                     message = "当前没有打开的文档，请先打开一个项目。";
-                    return global::Autodesk.Revit.UI.Result.Failed;
+                    return Result.Failed;
                 }
 
                 // A separator line marks where each run starts within the shared daily log.
                 Diag.Write("────────────────────────────────────────");
                 Diag.Write("Command.Execute 进入");
-                Diag.Write($"  运行时：{(global::System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription)}");
+                Diag.Write($"  运行时：{RuntimeInformation.FrameworkDescription}");
 
-                global::SheetLink.PanelSession.ShowOrActivate(commandData.Application);
-                return global::Autodesk.Revit.UI.Result.Succeeded;
+                PanelSession.ShowOrActivate(commandData.Application);
+                return Result.Succeeded;
             }
-            catch (global::System.Exception ex)
+            catch (Exception ex)
             {
                 Diag.WriteException("Execute 失败", ex);
                 // The dialog only carries the top-level message, while the full inner-exception
                 // chain is in the log file named here.
                 message = $"SheetLink 启动失败：{ex.Message}\n\n完整信息已写入：\n{Diag.LogPath}";
-                return global::Autodesk.Revit.UI.Result.Failed;
+                return Result.Failed;
             }
         }
     }

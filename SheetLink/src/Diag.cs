@@ -3,13 +3,16 @@
  * folder, serializing writers with a lock and swallowing every I/O error; the first write in a
  * process also deletes old logs.
  */
+using System.IO;
+using System.Text;
+
 namespace SheetLink
 {
     internal static class Diag
     {
         private static readonly object Gate = new object();
-        private static readonly global::System.Text.UTF8Encoding Utf8NoBom =
-            new global::System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+        private static readonly UTF8Encoding Utf8NoBom =
+            new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
         private static string? _logPath;
         /// <summary>
@@ -20,15 +23,15 @@ namespace SheetLink
 
         private static bool _cleaned;
 
-        public static string BaseDir => global::System.IO.Path.Combine(
-            global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.ApplicationData),
+        public static string BaseDir => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "SheetLink");
 
         private static string BuildLogPath()
         {
-            string dir = global::System.IO.Path.Combine(BaseDir, "logs");
-            try { global::System.IO.Directory.CreateDirectory(dir); } catch { /* 写日志时还会再建一次，这里只是先试着建一次 */ }
-            return global::System.IO.Path.Combine(dir, $"sheetlink-{(global::System.DateTime.Now):yyyyMMdd}.log");
+            string dir = Path.Combine(BaseDir, "logs");
+            try { Directory.CreateDirectory(dir); } catch { /* 写日志时还会再建一次，这里只是先试着建一次 */ }
+            return Path.Combine(dir, $"sheetlink-{DateTime.Now:yyyyMMdd}.log");
         }
 
         public static void Write(string message)
@@ -37,30 +40,30 @@ namespace SheetLink
             {
                 lock (Gate)
                 {
-                    string? dir = global::System.IO.Path.GetDirectoryName(LogPath);
+                    string? dir = Path.GetDirectoryName(LogPath);
                     // Created again on each write because the attempt in BuildLogPath may have
                     // failed or the folder may have been removed.
-                    global::System.IO.Directory.CreateDirectory(dir!);
+                    Directory.CreateDirectory(dir!);
                     CleanupOldLogs(dir!);
                     // Each line starts with the time, such as 14:03:07.512, then two spaces and
                     // the message.
-                    global::System.IO.File.AppendAllText(
+                    File.AppendAllText(
                         LogPath,
-                        $"{(global::System.DateTime.Now):HH:mm:ss.fff}  {message}{(global::System.Environment.NewLine)}",
+                        $"{DateTime.Now:HH:mm:ss.fff}  {message}{Environment.NewLine}",
                         Utf8NoBom);
                 }
             }
             catch { /* 日志写不进去也不能让 SheetLink 挂掉 */ }
         }
 
-        public static void WriteException(string context, global::System.Exception ex)
+        public static void WriteException(string context, Exception ex)
         {
-            var sb = new global::System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine(context);
             int depth = 0;
             // Walks at most ten levels of inner exceptions, numbered [0], [1] and so on, and only
             // the outermost gets a stack trace.
-            for (global::System.Exception? current = ex; current != null && depth < 10; current = current.InnerException, depth++)
+            for (Exception? current = ex; current != null && depth < 10; current = current.InnerException, depth++)
             {
                 sb.AppendLine($"  [{depth}] {current.GetType().FullName}");
                 sb.AppendLine($"      Message: {current.Message}");
@@ -77,13 +80,13 @@ namespace SheetLink
             _cleaned = true;
             try
             {
-                global::System.DateTime cutoff = global::System.DateTime.Now.AddDays(-7);
-                foreach (string file in global::System.IO.Directory.GetFiles(dir, "sheetlink-*.log"))
+                DateTime cutoff = DateTime.Now.AddDays(-7);
+                foreach (string file in Directory.GetFiles(dir, "sheetlink-*.log"))
                 {
                     // Age goes by last write time, not the name: at 10:00 the cutoff is 10:00
                     // seven days back, so a file last written at 09:00 that day is deleted.
-                    if (global::System.IO.File.GetLastWriteTime(file) < cutoff)
-                        global::System.IO.File.Delete(file);
+                    if (File.GetLastWriteTime(file) < cutoff)
+                        File.Delete(file);
                 }
             }
             catch { /* 清理失败不影响正常使用 */ }
