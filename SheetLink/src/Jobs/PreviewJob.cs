@@ -53,7 +53,7 @@ internal sealed class PreviewJob : IJob
     /// Replaced on the first ProcessChunk call once the blocking checks have passed.
     /// </summary>
     private ModelIndex _index = null!;   // 由 _indexBuilt 守护：ProcessChunk 在建好索引前不会用到它
-    private int _indexPosition;
+    private int _pendingPosition;
     private readonly string _docTitle = string.Empty;
     private List<NotExportedItem> _notExported = new();
 
@@ -222,18 +222,18 @@ internal sealed class PreviewJob : IJob
         }
 
         // 增量建模型快照：分段避免一次占满界面线程。
-        int end = Math.Min(_indexPosition + ChunkSize, _pending.Count);
+        int end = Math.Min(_pendingPosition + ChunkSize, _pending.Count);
 
-        while (_indexPosition < end)
+        while (_pendingPosition < end)
         {
-            PendingRow pending = _pending[_indexPosition];
+            PendingRow pending = _pending[_pendingPosition];
             ImportedRow row = pending.Row;
             ImportedSheet sheet = pending.Sheet;
 
             // Rows without a UniqueId get no snapshot entry but still advance the position.
             if (row.UniqueId.Length == 0)
             {
-                _indexPosition++;
+                _pendingPosition++;
                 continue;
             }
 
@@ -260,10 +260,10 @@ internal sealed class PreviewJob : IJob
                     _snapshot.Elements[row.UniqueId] = SnapshotBuilder.BuildElementSnapshot(doc, element, sheet);
             }
 
-            _indexPosition++;
+            _pendingPosition++;
         }
 
-        _reply(Messages.JobProgress("preview", _indexPosition, _pending.Count));
+        _reply(Messages.JobProgress("preview", _pendingPosition, _pending.Count));
 
         if (CancelRequested)
         {
@@ -272,7 +272,7 @@ internal sealed class PreviewJob : IJob
             return;
         }
 
-        if (_indexPosition < _pending.Count)
+        if (_pendingPosition < _pending.Count)
             return;
 
         try
